@@ -81,8 +81,8 @@ public sealed class ServiceTests : IDisposable
     public void PauseAndCancelStopTheDownloadAndACancelIsNeverTurnedIntoAPause()
     {
         var paused = Run([], Download("p", "2"), """{"type":"pause","task_id":"p"}""");
-        var cancelled = Run([], 
-            Download("c", "2"), Download("c", "2"), """{"type":"cancel","task_id":"c"}""", """{"type":"pause","task_id":"c"}""");
+        var cancelled = Run(
+            [], Download("c", "2"), Download("c", "2"), """{"type":"cancel","task_id":"c"}""", """{"type":"pause","task_id":"c"}""");
 
         Assert.Equal(Error("p", "DOWNLOAD_PAUSED", "download paused"), paused);
         Assert.Equal(Error("c", "BUSY", "download already running") + Error("c", "BUSY", "download cancelled"), cancelled);
